@@ -170,7 +170,7 @@ namespace SideBarIniProcessor
 		{
 			// Values longer than 499 characters are cut off by the profile API.
 			StringBuilder temp = new StringBuilder(500);
-			int i = GetPrivateProfileString(Section, Key, "", temp, 500, inipath);
+			GetPrivateProfileString(Section, Key, "", temp, 500, inipath);
 			return temp.ToString();
 		}
 		
