@@ -28,12 +28,10 @@ namespace SideBarIniProcessor
 			// The default profile is taken to sit beside the current user's folder, so the parent
 			// path plus "Default" is used.
 			DEFAULTINI = CURRENTINI.Substring(0, CURRENTINI.LastIndexOf("\\")) + "\\Default\\AppData\\Local\\Microsoft\\Windows Sidebar\\";
-			bool dir = Directory.Exists(DEFAULTINI);
-			if (!dir)
+			if (!Directory.Exists(DEFAULTINI))
 				Directory.CreateDirectory(DEFAULTINI);
 			CURRENTINI += "\\AppData\\Local\\Microsoft\\Windows Sidebar\\";
-			dir = Directory.Exists(CURRENTINI);
-			if (!dir)
+			if (!Directory.Exists(CURRENTINI))
 				Directory.CreateDirectory(CURRENTINI);
 			CURRENTINI += "Settings.ini";
 			DEFAULTINI += "Settings.ini";
