@@ -71,15 +71,15 @@ namespace SideBarIniProcessor
 		
 		private static void restartSidebar()
 		{
-			Process[] prcE = Process.GetProcesses();
-			for (int i = 0; i < prcE.Length; i++)
+			Process[] processes = Process.GetProcesses();
+			for (int i = 0; i < processes.Length; i++)
 			{
-				Process prc = prcE[i];
+				Process process = processes[i];
 				// Every running Sidebar instance is ended before a new one starts, so the settings
 				// are read fresh.
-				if (prc.ProcessName.StartsWith("sidebar"))
+				if (process.ProcessName.StartsWith("sidebar"))
 				{
-					prc.Kill();
+					process.Kill();
 				}
 			}
 			
