@@ -109,21 +109,21 @@ namespace SideBarIniProcessor
 			
 			Console.WriteLine("Key:{0}", findSec);
 			
-			int cnt = 0;
+			int sec = 0;
 			// The new section number is one above the largest number seen in Root; unreadable or
 			// empty values count as -1, so an empty Root gives section 1.
 			for (idx = 0; idx < CNT; idx++)
 			{
 				val = IniReadValue(ini, "Root", "Section" + idx);
 				int intVal = getInt(val);
-				if(intVal > cnt)
-					cnt = intVal;
+				if(intVal > sec)
+					sec = intVal;
 			}
 			
-			Console.WriteLine("Sec:{0}", ++cnt);
+			Console.WriteLine("Sec:{0}", ++sec);
 			
-			WritePrivateProfileString("Root", "Section" + findSec, cnt.ToString(), ini);
-			WritePrivateProfileString("Section " + cnt, "PrivateSetting_GadgetName", @"C:%5CProgram%20Files%5CWindows%20Sidebar%5CGadgets%5CmyBitCast.Gadget", ini);
+			WritePrivateProfileString("Root", "Section" + findSec, sec.ToString(), ini);
+			WritePrivateProfileString("Section " + sec, "PrivateSetting_GadgetName", @"C:%5CProgram%20Files%5CWindows%20Sidebar%5CGadgets%5CmyBitCast.Gadget", ini);
 			WritePrivateProfileString("Hashes", PROGFILES + @"\Windows Sidebar\Gadgets\myBitCast.Gadget", @"%7B82A69BC3-5BF1-3C10-86B1-29DCE59D112A%7D", ini);
 		}
 		
