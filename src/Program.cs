@@ -135,7 +135,7 @@ namespace SideBarIniProcessor
 				WritePrivateProfileString("Hashes", PROGFILES + @"\Windows Sidebar\Gadgets\myBitCast.Gadget", null, ini);
 			}
 			
-			for (int idxSec = 0; idxSec < CNT; idxSec++)
+			for (int idxSec = 0; idxSec <= Int16.MaxValue; idxSec++)
 			{
 				val = IniReadValue(ini, "Section " + idxSec, "PrivateSetting_GadgetName");
 				if (!string.IsNullOrEmpty(val))
@@ -168,7 +168,7 @@ namespace SideBarIniProcessor
 		{
 			// Values longer than 499 characters are cut off by the profile API.
 			StringBuilder temp = new StringBuilder(500);
-			GetPrivateProfileString(Section, Key, "", temp, 500, inipath);
+			int i = GetPrivateProfileString(Section, Key, "", temp, 500, inipath);
 			return temp.ToString();
 		}
 		

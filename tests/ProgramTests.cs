@@ -33,12 +33,12 @@ namespace SideBarIniProcessor.Tests
 
         string[] Lines(string user) => File.ReadAllLines(Ini(user));
 
-        // As Sidebar writes it: quoted values, this gadget in section 2 between two others.
+        // As Sidebar writes it: quoted values, this gadget in section 21 between two others.
         void WriteSidebarSettings()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Ini("alice"))!);
-            File.WriteAllLines(Ini("alice"), new[] { "[Root]", "Section0=\"1\"", "Section1=\"2\"", "Section2=\"3\"",
-                "[Section 1]", Clock, "[Section 2]", Gadget, "[Section 3]", Weather, "[Hashes]", Hash });
+            File.WriteAllLines(Ini("alice"), new[] { "[Root]", "Section0=\"1\"", "Section1=\"21\"", "Section2=\"3\"",
+                "[Section 1]", Clock, "[Section 21]", Gadget, "[Section 3]", Weather, "[Hashes]", Hash });
         }
 
         [Fact]
