@@ -123,7 +123,7 @@ namespace SideBarIniProcessor
 			Console.WriteLine("Sec:{0}", ++sec);
 			
 			WritePrivateProfileString("Root", "Section" + findSec, sec.ToString(), ini);
-			WritePrivateProfileString("Section " + sec, "PrivateSetting_GadgetName", @"C:%5CProgram%20Files%5CWindows%20Sidebar%5CGadgets%5CmyBitCast.Gadget", ini);
+			WritePrivateProfileString("Section " + sec, "PrivateSetting_GadgetName", (PROGFILES + @"\Windows Sidebar\Gadgets\myBitCast.Gadget").Replace(@"\", "%5C").Replace(" ", "%20"), ini);
 			WritePrivateProfileString("Hashes", PROGFILES + @"\Windows Sidebar\Gadgets\myBitCast.Gadget", @"%7B82A69BC3-5BF1-3C10-86B1-29DCE59D112A%7D", ini);
 		}
 		

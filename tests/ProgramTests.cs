@@ -10,7 +10,7 @@ namespace SideBarIniProcessor.Tests
     // One class, so that no two runs restart the Sidebar stand-in at once.
     public class ProgramTests
     {
-        const string Gadget = "PrivateSetting_GadgetName=C:%5CProgram%20Files%5CWindows%20Sidebar%5CGadgets%5CmyBitCast.Gadget";
+        const string Gadget = "PrivateSetting_GadgetName=%5CWindows%20Sidebar%5CGadgets%5CmyBitCast.Gadget";
         const string Hash = @"\Windows Sidebar\Gadgets\myBitCast.Gadget=%7B82A69BC3-5BF1-3C10-86B1-29DCE59D112A%7D";
         const string Clock = "PrivateSetting_GadgetName=clock.Gadget", Weather = "PrivateSetting_GadgetName=weather.Gadget";
         readonly string root = Directory.CreateTempSubdirectory().FullName;
